@@ -351,7 +351,7 @@ namespace CmdInstaller
                                 ProcessStartInfo startInfo = new ProcessStartInfo();
                                 startInfo.CreateNoWindow = false;
                                 startInfo.UseShellExecute = false;
-                                startInfo.FileName = workingDirectory + "\\setup";
+                                startInfo.FileName = workingDirectory + "\\setup.exe";
                                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                 // These arguments request a silent run. WaitForExit has no
                                 // timeout, so this process waits as long as setup runs.

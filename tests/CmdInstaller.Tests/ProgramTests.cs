@@ -17,7 +17,10 @@ namespace CmdInstaller.Tests
         const string ClientKey = "BigFix\\EnterpriseClient";
         const string ServiceKey = "SYSTEM\\CurrentControlSet\\Services\\BESClient";
         const string DefaultServer = "lab.bigfix.me";
-        const string WorkingFolder = "/:/temp";
+        const string OtherServer = "second.example.com";
+        // The drive folder that the program, and setup.exe after it, work in off Windows.
+        const string Drive = "/:";
+        const string WorkingFolder = Drive + "/temp";
 
         static readonly string Root = FindRoot();
         static readonly string ClientFolder = Path.Combine(Path.GetTempPath(), "cmdinstaller-tests-client");
@@ -36,7 +39,7 @@ namespace CmdInstaller.Tests
         {
             foreach (string key in new[] { "Software\\BigFix", "Software\\Wow6432Node", ServiceKey })
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
-            foreach (string folder in new[] { WorkingFolder, ClientFolder })
+            foreach (string folder in new[] { Drive, ClientFolder })
             {
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
@@ -53,6 +56,95 @@ namespace CmdInstaller.Tests
             Assert.Contains("BESClient Service Exists", log);
             Assert.Contains("Do NOT Trigger Installer", log);
             Assert.DoesNotContain("Extraction", log);
+        }
+
+        [Fact]
+        public void FreshInstallThenLeftAlone()
+        {
+            string log = Run();
+
+            Assert.Contains("BES Not installed, trigger install", log);
+            Assert.Contains("Installation completed", log);
+            AssertInstalled("Software", DefaultServer);
+            // The first run made the subfolder and logged there; the exported files are gone.
+            Assert.Equal(new[] { WorkingFolder + "/BESClientInstallTEMP/log.txt" }, Directory.GetFiles(WorkingFolder, "*", SearchOption.AllDirectories));
+
+            log = Run();
+
+            Assert.Contains("Do NOT Trigger Installer", log);
+            Assert.True(File.Exists(WorkingFolder + "/log.txt"));
+        }
+
+        [Theory]
+        [InlineData("0.9.0.0", true, "Invalid version installed, trigger install")]
+        [InlineData("", true, "Invalid version registry value, trigger install")]
+        [InlineData(null, false, "Installation is corrupted, trigger install")]
+        public void StaleOrBrokenClientIsReinstalled(string version, bool withExe, string reason)
+        {
+            SeedClient("Software", version ?? ProgramVersion, DefaultServer, withExe);
+
+            string log = Run();
+
+            Assert.Contains(reason, log);
+            AssertInstalled("Software", DefaultServer);
+        }
+
+        [Fact]
+        public void ForceInstallsOverAHealthyClient()
+        {
+            SeedClient("Software", ProgramVersion, DefaultServer, true);
+
+            string log = Run("/force");
+
+            Assert.Contains("User forcing installation", log);
+            AssertInstalled("Software", DefaultServer);
+        }
+
+        [Fact]
+        public void RootPicksTheServersMasthead()
+        {
+            string log = Run("/root=unknown.example.com");
+
+            Assert.Contains("Unable to locate resource unknown.example.com.afxm", log);
+            Assert.Contains("Unable to proceed", log);
+            Assert.Null(Registry.LocalMachine.OpenSubKey("Software\\" + ClientKey));
+
+            Run("/root=" + OtherServer);
+
+            AssertInstalled("Software", OtherServer);
+        }
+
+        [Fact]
+        public void SixtyFourBitLayoutIsWrittenAndRead()
+        {
+            Registry.LocalMachine.CreateSubKey("Software\\Wow6432Node").Close();
+
+            Assert.Contains("Found a 64 bit endpoint.", Run());
+            AssertInstalled("Software\\Wow6432Node", DefaultServer);
+            Assert.Null(Registry.LocalMachine.OpenSubKey("Software\\" + ClientKey));
+
+            Assert.Contains("Do NOT Trigger Installer", Run());
+        }
+
+        /// <summary>Asserts what setup.exe leaves: the client of the program's version, attached to the server.</summary>
+        static void AssertInstalled(string software, string server)
+        {
+            using (RegistryKey client = Registry.LocalMachine.OpenSubKey(software + "\\" + ClientKey))
+            using (RegistryKey options = client.OpenSubKey("GlobalOptions"))
+            {
+                Assert.Equal(ProgramVersion, client.GetValue("Version"));
+                Assert.Equal(server, options.GetValue("ServerName"));
+                string folder = ((string)client.GetValue("EnterpriseClientFolder")).Replace('\\', '/');
+                Assert.True(File.Exists(folder + "/BESClient.exe"));
+                Assert.Equal(server, File.ReadAllText(folder + "/ActionSite.afxm").Trim());
+            }
+            Assert.Equal("Running", ServiceValue("Status"));
+        }
+
+        static object ServiceValue(string name)
+        {
+            using (RegistryKey service = Registry.LocalMachine.OpenSubKey(ServiceKey))
+                return service.GetValue(name);
         }
 
         static void SeedClient(string software, string version, string server, bool withExe)
