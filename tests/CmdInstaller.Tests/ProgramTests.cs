@@ -64,6 +64,7 @@ namespace CmdInstaller.Tests
             string log = Run();
 
             Assert.Contains("BES Not installed, trigger install", log);
+            Assert.DoesNotContain("Reseting ACL's", log);
             Assert.Contains("Installation completed", log);
             AssertInstalled("Software", DefaultServer);
             // The first run made the subfolder and logged there; the exported files are gone.
@@ -97,6 +98,7 @@ namespace CmdInstaller.Tests
             string log = Run("/force");
 
             Assert.Contains("User forcing installation", log);
+            Assert.Contains("ACL Update Successful", log);
             AssertInstalled("Software", DefaultServer);
         }
 
@@ -124,6 +126,43 @@ namespace CmdInstaller.Tests
             Assert.Null(Registry.LocalMachine.OpenSubKey("Software\\" + ClientKey));
 
             Assert.Contains("Do NOT Trigger Installer", Run());
+        }
+
+        [Fact]
+        public void OtherServerSwapsTheMasthead()
+        {
+            SeedClient("Software", ProgramVersion, DefaultServer, true);
+            Directory.CreateDirectory(Path.Combine(ClientFolder, "__BESData/site"));
+
+            string log = Run("/root=" + OtherServer);
+
+            Assert.Contains("ACL Update Successful", log);
+            Assert.Contains("Service Stop Successful", log);
+            Assert.Contains("Service Start Successful", log);
+            Assert.DoesNotContain("Waiting for Installation Exit", log);
+            Assert.Equal(OtherServer, File.ReadAllText(Path.Combine(ClientFolder, "ActionSite.afxm")).Trim());
+            Assert.False(Directory.Exists(Path.Combine(ClientFolder, "__BESData")));
+            Assert.Equal("Running", ServiceValue("Status"));
+        }
+
+        [Theory]
+        [InlineData("Stopped", "Service Stop Failed")]
+        [InlineData(null, "Service Does Not Exist")]
+        public void SwapLeavesTheClientWhenItsServiceCannotBeStopped(string status, string failure)
+        {
+            SeedClient("Software", ProgramVersion, DefaultServer, true);
+            Directory.CreateDirectory(Path.Combine(ClientFolder, "__BESData"));
+            if (status == null)
+                Registry.LocalMachine.DeleteSubKeyTree(ServiceKey);
+            else
+                using (RegistryKey service = Registry.LocalMachine.OpenSubKey(ServiceKey, true))
+                    service.SetValue("Status", status);
+
+            string log = Run("/root=" + OtherServer);
+
+            Assert.Contains(failure, log);
+            Assert.False(File.Exists(Path.Combine(ClientFolder, "ActionSite.afxm")));
+            Assert.True(Directory.Exists(Path.Combine(ClientFolder, "__BESData")));
         }
 
         /// <summary>Asserts what setup.exe leaves: the client of the program's version, attached to the server.</summary>
