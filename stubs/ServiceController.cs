@@ -67,13 +67,18 @@ namespace System.ServiceProcess
             }
         }
 
-        ServiceControllerStatus Status
+        public ServiceControllerStatus Status
         {
             get
             {
                 using (RegistryKey service = OpenService(false))
                     return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), (string)service.GetValue("Status", "Stopped"));
             }
+        }
+
+        // Holds no handle: the state is read from the registry on each call.
+        public void Dispose()
+        {
         }
 
         void SetStatus(ServiceControllerStatus status)

@@ -282,13 +282,15 @@ namespace CmdInstaller
                             if (result == "")
                             {
                                 WriteLog(log, "Service Stop Successful");
+                                bool mastheadReplaced = false;
                                 try
                                 {
                                     WriteLog(log, "Overwriting existing masthead with " + appMasthead + ".afxm");
                                     // This overwrites ActionSite.afxm in the install folder while
-                                    // the service is stopped. A failure is logged and the steps
-                                    // continue.
+                                    // the service is stopped. A failure is logged, the data folder
+                                    // is kept and the service is started again.
                                     File.Copy(workingDirectory + "\\masthead.afxm", currentInstallFolder + "\\ActionSite.afxm", true);
+                                    mastheadReplaced = true;
                                     WriteLog(log, "Overwriting existing masthead Successful");
                                 }
                                 catch (Exception e)
@@ -296,17 +298,20 @@ namespace CmdInstaller
                                     WriteLog(log, "Overwriting existing masthead Failed   " + e.Message);
                                 }
                                 string currentDataFolder = currentInstallFolder + "\\__BESData";
-                                try
+                                if (mastheadReplaced)
                                 {
-                                    WriteLog(log, "Deleting " + currentDataFolder);
-                                    // The data folder is removed after the configuration swap. The
-                                    // service is started even if this delete fails.
-                                    Directory.Delete(currentDataFolder, true);
-                                    WriteLog(log, "Delete " + currentDataFolder + "  Successful");
-                                }
-                                catch (Exception e)
-                                {
-                                    WriteLog(log, "Delete " + currentDataFolder + " Failed   " + e.Message);
+                                    try
+                                    {
+                                        WriteLog(log, "Deleting " + currentDataFolder);
+                                        // The data folder is removed only once the masthead is
+                                        // replaced. The service is started even if this delete fails.
+                                        Directory.Delete(currentDataFolder, true);
+                                        WriteLog(log, "Delete " + currentDataFolder + "  Successful");
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        WriteLog(log, "Delete " + currentDataFolder + " Failed   " + e.Message);
+                                    }
                                 }
                                 WriteLog(log, "Starting BESClient Service");
                                 result = StartService("BESClient", 120);
@@ -464,6 +469,11 @@ namespace CmdInstaller
             {
                 WriteLog(log, "Error while writing resource file:  " + e.Message);
             }
+            finally
+            {
+                // Closing the reader also closes the resource stream when the write failed.
+                binaryReader.Close();
+            }
             WriteLog(log, "Completed Extraction Process on " + rs);
         }
 
@@ -500,10 +510,15 @@ namespace CmdInstaller
             {
                 return e.Message;
             }
+            finally
+            {
+                service.Dispose();
+            }
         }
 
         /// <summary>
-        /// Same contract as StartService, waiting for Stopped instead of Running.
+        /// Same contract as StartService, waiting for Stopped instead of Running. A service that
+        /// is already stopped is not stopped again.
         /// </summary>
         static string StopService(string serviceName, int timeoutSeconds)
         {
@@ -512,13 +527,18 @@ namespace CmdInstaller
             {
                 TimeSpan timeout = TimeSpan.FromSeconds(timeoutSeconds);
 
-                service.Stop();
+                if (service.Status != ServiceControllerStatus.Stopped)
+                    service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 return "";
             }
             catch (Exception e)
             {
                 return e.Message;
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
     }

@@ -128,10 +128,14 @@ namespace CmdInstaller.Tests
             Assert.Contains("Do NOT Trigger Installer", Run());
         }
 
-        [Fact]
-        public void OtherServerSwapsTheMasthead()
+        [Theory]
+        [InlineData("Running")]
+        [InlineData("Stopped")]
+        public void OtherServerSwapsTheMasthead(string status)
         {
             SeedClient("Software", ProgramVersion, DefaultServer, true);
+            using (RegistryKey service = Registry.LocalMachine.OpenSubKey(ServiceKey, true))
+                service.SetValue("Status", status);
             Directory.CreateDirectory(Path.Combine(ClientFolder, "__BESData/site"));
 
             string log = Run("/root=" + OtherServer);
@@ -146,19 +150,16 @@ namespace CmdInstaller.Tests
         }
 
         [Theory]
-        [InlineData("Stopped", "Service Stop Failed")]
-        [InlineData(null, "Service Does Not Exist")]
-        public void SwapLeavesTheClientWhenItsServiceCannotBeStopped(string status, string failure)
+        [InlineData(true, "unknown.example.com", "Overwriting existing masthead Failed")]
+        [InlineData(false, OtherServer, "Service Does Not Exist")]
+        public void FailedSwapLeavesTheClientsData(bool withService, string server, string failure)
         {
             SeedClient("Software", ProgramVersion, DefaultServer, true);
             Directory.CreateDirectory(Path.Combine(ClientFolder, "__BESData"));
-            if (status == null)
+            if (!withService)
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceKey);
-            else
-                using (RegistryKey service = Registry.LocalMachine.OpenSubKey(ServiceKey, true))
-                    service.SetValue("Status", status);
 
-            string log = Run("/root=" + OtherServer);
+            string log = Run("/root=" + server);
 
             Assert.Contains(failure, log);
             Assert.False(File.Exists(Path.Combine(ClientFolder, "ActionSite.afxm")));
