@@ -27,8 +27,7 @@ namespace CmdInstaller
                 // name.
                 if (arg.Trim().StartsWith("/root="))
                 {
-                    string[] result;
-                    result = arg.Split(charSeparators, 2);
+                    string[] result = arg.Split(charSeparators, 2);
                     if (result.Length > 1)
                         appMasthead = result[1];
                 }
@@ -41,7 +40,7 @@ namespace CmdInstaller
             }
 
             // Let's make sure we have a valid drive to work with which may not always be c:\
-            string workingDirectory = Directory.GetCurrentDirectory().ToString().Substring(0, 1) + ":\\temp";
+            string workingDirectory = Directory.GetCurrentDirectory().Substring(0, 1) + ":\\temp";
             // Attempt to create a ..\temp folder, if none exists, let's create one, if we fail let's fall back to the current directory
             if (!Directory.Exists(workingDirectory))
             {
@@ -230,7 +229,7 @@ namespace CmdInstaller
                         reset.CreateNoWindow = false;
                         reset.UseShellExecute = false;
                         reset.RedirectStandardOutput = true;
-                        reset.FileName = Environment.SystemDirectory.ToString() + "\\sc.exe";
+                        reset.FileName = Environment.SystemDirectory + "\\sc.exe";
                         reset.WindowStyle = ProcessWindowStyle.Hidden;
                         // The descriptor is passed unchanged to sc sdset. Success is judged only
                         // by "SUCCESS" appearing in its output, not by the exit code.
