@@ -432,9 +432,9 @@ namespace CmdInstaller
             {
                 Assembly assmb = Assembly.GetExecutingAssembly();
                 string nspace = assmb.GetName().Name;
-                string csTranslationResource = nspace + ".Resources." + rs;
-                WriteLog(log, "Source: " + csTranslationResource);
-                fs = assmb.GetManifestResourceStream(csTranslationResource);
+                string resourceName = nspace + ".Resources." + rs;
+                WriteLog(log, "Source: " + resourceName);
+                fs = assmb.GetManifestResourceStream(resourceName);
                 binaryReader = new BinaryReader(fs);
             }
             catch (Exception e)
