@@ -459,10 +459,8 @@ namespace CmdInstaller
                 {
                     // The whole resource is read in one call, and its length is cast to int.
                     sw.Write(binaryReader.ReadBytes((int)fs.Length));
-                    binaryReader.Close();
                     sw.Close();
                 }
-                fs.Close();
             }
             catch (Exception e)
             {
@@ -470,7 +468,8 @@ namespace CmdInstaller
             }
             finally
             {
-                // Closing the reader also closes the resource stream when the write failed.
+                // Closing the reader also closes the resource stream, whether the write succeeded
+                // or failed.
                 binaryReader.Close();
             }
             WriteLog(log, "Completed Extraction Process on " + rs);
